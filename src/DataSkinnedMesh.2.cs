@@ -40,6 +40,6 @@ public struct BakedClip
 
 [System.Serializable]
 public enum DataDynTrainVisualType {
-    DrawMesh,
+    Mesh,
     SkinnedMesh
 }

@@ -140,6 +140,13 @@ public static class SysResource {
     }
 
     /// <summary>
+    /// The asset cached under key as T; null when the key is not cached or holds another type.
+    /// </summary>
+    public static T GetResource<T>(string key) where T : UnityEngine.Object {
+        return key != null && _pool.TryGetValue(key, out var obj) ? obj as T : null;
+    }
+
+    /// <summary>
     /// Releases the Addressables handle and removes the key; a key that is not cached only logs a
     /// warning.
     /// </summary>

@@ -14,7 +14,7 @@ public class WNGeoDetail : MonoBehaviour
 
     public bool isEditing = false; // When true, allow drawing/erasing of matrices
 
-    public EditMode editMode = EditMode.None;
+    public EditMode editMode = EditMode.VIEW;
 
     public Mesh drawMesh;
 
