@@ -184,8 +184,15 @@ public class RendererZone : MonoBehaviour
     }
 
     /// <summary>
-    /// Disposing destroys the runtime meshes; trains are rebuilt only by the load callback, so
-    /// re-enabling does not restore them.
+    /// Re-enabling a loaded zone rebuilds the trains that OnDisable disposed.
+    /// </summary>
+    private void OnEnable()
+    {
+        if (dataLoaded) InitializeTrains();
+    }
+
+    /// <summary>
+    /// Disposing destroys the runtime meshes; OnEnable rebuilds the trains.
     /// </summary>
     private void OnDisable()
     {
@@ -535,14 +542,14 @@ internal class RuntimeTrainState : IDisposable
         int i2 = (i + 1) % n;
         int i3 = (i + 2) % n;
 
-        // On one-way paths the wrapped neighbours are clamped into range; the wrap has already
-        // happened, so the first segment still uses the last point as p0.
+        // On one-way paths the neighbours are clamped before any wrap, so the end segments reuse
+        // their end point as the missing control point, as WNDynTrain does.
         if (!Source.loopPath)
         {
-            i0 = Mathf.Clamp(i0, 0, n - 1);
-            i1 = Mathf.Clamp(i1, 0, n - 1);
-            i2 = Mathf.Clamp(i2, 0, n - 1);
-            i3 = Mathf.Clamp(i3, 0, n - 1);
+            i0 = Mathf.Clamp(i - 1, 0, n - 1);
+            i1 = Mathf.Clamp(i, 0, n - 1);
+            i2 = Mathf.Clamp(i + 1, 0, n - 1);
+            i3 = Mathf.Clamp(i + 2, 0, n - 1);
         }
 
         float scale1 = (Source.handleScales != null && i1 < Source.handleScales.Length) ? Source.handleScales[i1] : 1f;
