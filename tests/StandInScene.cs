@@ -29,6 +29,9 @@ public abstract class StandInScene : IDisposable
 
     protected string Log => log.ToString();
 
+    /// <summary>No script threw: the stand-in logs a script's exception and plays on, as Unity does.</summary>
+    protected void AssertNoScriptException() => Assert.DoesNotMatch("(?m)^Exception:", Log);
+
     protected static void PlayFrames(int count, float deltaTime = 0.1f)
     {
         for (int i = 0; i < count; i++) Host.PlayFrame(deltaTime);

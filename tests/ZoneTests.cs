@@ -115,7 +115,7 @@ public class ZoneTests : StandInScene
         };
         Assert.Equal(expected, Graphics.Draws.Select(d => $"{d.material.name} {d.mesh.name} {d.subMeshIndex} {d.matrices.Length}"));
         Assert.Contains("Material Plain does not support GPU instancing.", Log);
-        Assert.DoesNotContain("Exception", Log);
+        AssertNoScriptException();
     }
 
     [Fact]
