@@ -62,7 +62,8 @@ public class DebugFreeCam : MonoBehaviour {
     private void Start() {
         currentMoveSpeed = moveSpeed;
         Vector3 e = transform.eulerAngles;
-        yaw = e.y; pitch = e.x;
+        // eulerAngles come back in 0..360, so a camera pitched up (x = 350) starts at -10.
+        yaw = e.y; pitch = e.x > 180f ? e.x - 360f : e.x;
         
         Cursor.lockState = CursorLockMode.None;
         Cursor.visible = true;

@@ -46,8 +46,9 @@ namespace UnityEngine
             foreach (GameObject go in GameObject.all.ToArray()) Object.DestroyImmediate(go);
             Application.isPlaying = true;
             Time.Advance(-1f);
-            Input.EndFrame();
-            Input.held.Clear();
+            Input.Reset();
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
             Graphics.draws.Clear();
             GUI.calls.Clear();
             Gizmos.calls.Clear();
@@ -114,8 +115,7 @@ namespace UnityEngine
     /// <summary>Reads the state that the host sets before a frame; Down and Up flags last that frame.</summary>
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         static readonly bool[] mouseHeld = new bool[3], mouseDown = new bool[3], mouseUp = new bool[3];
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 
@@ -152,6 +152,13 @@ namespace UnityEngine
             Array.Clear(mouseUp);
             axes.Clear();
             mouseScrollDelta = new Vector2(0, 0);
+        }
+
+        internal static void Reset()
+        {
+            EndFrame();
+            held.Clear();
+            Array.Clear(mouseHeld);
         }
     }
 
