@@ -24,10 +24,10 @@ public class DataDynAnimator {
         size += 16 * 4; // Matrix4x4
         if (animatorID != null) size += animatorID.Length * 2;
         size += 3 * 4; // lodDistances
-        // Five 4-byte slots, with the bool rounded up to 4: 20 bytes.
-        size += 5 * 4; // startClipIndex, startTime, startSpeed, startLooped (1 byte + padding approx)
+        // Four 4-byte slots, with the bool rounded up to 4: 16 bytes.
+        size += 4 * 4; // startClipIndex, startTime, startSpeed, startLooped (1 byte + padding approx)
         if (resDataSkinnedMesh != null) size += resDataSkinnedMesh.Length * 2;
-        // Example: empty strings give 64 + 12 + 20 = 96 bytes.
+        // Example: empty strings give 64 + 12 + 16 = 92 bytes.
         return size;
     }
 }

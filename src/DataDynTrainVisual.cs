@@ -22,7 +22,8 @@ public class DataDynTrainVisual {
 
     public long GetSize() {
         long size = 0;
-        // animationID is not counted; the fixed part is 4 + 36 + 4 + 8 = 52 bytes.
+        // The fixed part is 4 + 36 + 4 + 8 = 52 bytes.
+        if (animationID != null) size += animationID.Length * 2;
         size += 4; // enum
         size += 3 * 4; // positionOffset
         size += 3 * 4; // rotationOffset

@@ -19,7 +19,7 @@ public class DataZone : ScriptableObject {
     public Vector3    ZoneCenter    = Vector3.zero;
 
     /// <summary>
-    /// Byte estimate; ColDynTrain is not added to the total.
+    /// Byte estimate of the zone and all four collections.
     /// </summary>
     public long GetSize() {
         long size = 0;
@@ -29,6 +29,7 @@ public class DataZone : ScriptableObject {
         if (ColGeoStatic != null) size += ColGeoStatic.GetSize();
         if (ColGeoDetail != null) size += ColGeoDetail.GetSize();
         if (ColDynAnimator != null) size += ColDynAnimator.GetSize();
+        if (ColDynTrain != null) size += ColDynTrain.GetSize();
         return size;
     }
 }
