@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEditor { }
 namespace UnityEngine.Rendering { }
@@ -75,8 +74,6 @@ namespace UnityEngine
             if (activeSelf && c is Behaviour b) b.Activate();
             return c;
         }
-
-        public T GetComponent<T>() where T : Component => components.OfType<T>().FirstOrDefault();
 
         public void SetActive(bool value)
         {

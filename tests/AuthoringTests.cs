@@ -148,6 +148,23 @@ public class AuthoringTests : StandInScene
     }
 
     [Fact]
+    public void SettingsHoldersCanBeAddedToAScene()
+    {
+        GameObject go = new GameObject("Zone");
+        go.AddComponent<WNZone>();
+        go.AddComponent<WNColGeoStatic>();
+        go.AddComponent<WNColGeoDetail>();
+        go.AddComponent<WNColDynAnimator>();
+        go.AddComponent<WNColDynTrain>();
+        go.AddComponent<DevSkinnedMeshBaker>();
+        AddPath(true, Bend).trainVisualElements = new[] { new WNDynTrainVisual() };
+        PlayFrames(2);
+
+        Assert.Empty(Graphics.Draws);
+        AssertNoScriptException();
+    }
+
+    [Fact]
     public void DetailDrawsItsMatricesInCallsOfAtMost1023()
     {
         WNGeoDetail detail = new GameObject("Detail").AddComponent<WNGeoDetail>();
