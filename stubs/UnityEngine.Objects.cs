@@ -122,11 +122,7 @@ namespace UnityEngine
         // Awake once when the object is first active, then OnEnable whenever it becomes enabled.
         internal void Activate()
         {
-            if (!awoken && (Application.isPlaying || Host.RunsInEditMode(this)))
-            {
-                awoken = true;
-                Host.Send(this, "Awake");
-            }
+            if (!awoken) awoken = Host.Send(this, "Awake");
             if (isEnabled) Host.Send(this, "OnEnable");
         }
     }

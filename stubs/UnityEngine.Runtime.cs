@@ -25,9 +25,7 @@ namespace UnityEngine
         public static void PlayFrame(float deltaTime)
         {
             Time.Advance(deltaTime);
-            Graphics.draws.Clear();
-            GUI.calls.Clear();
-            Gizmos.calls.Clear();
+            ClearRecords();
             Addressables.CompletePending();
             foreach (Behaviour b in Live())
             {
@@ -45,27 +43,34 @@ namespace UnityEngine
         {
             foreach (GameObject go in GameObject.all.ToArray()) Object.DestroyImmediate(go);
             Application.isPlaying = true;
-            Time.Advance(-1f);
+            Time.Reset();
             Input.Reset();
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
-            Graphics.draws.Clear();
-            GUI.calls.Clear();
-            Gizmos.calls.Clear();
+            ClearRecords();
             Addressables.Reset();
             Random.InitState(0);
         }
 
-        static List<Behaviour> Live() =>
-            GameObject.all.Where(g => g.activeSelf).SelectMany(g => g.components).OfType<Behaviour>().ToList();
-
-        internal static bool RunsInEditMode(Component c) =>
-            c.GetType().IsDefined(typeof(ExecuteAlways), true) || c.GetType().IsDefined(typeof(ExecuteInEditMode), true);
-
-        // Outside play mode only scripts marked to run in edit mode get messages.
-        internal static void Send(Component c, string message)
+        static void ClearRecords()
         {
-            if (Application.isPlaying || RunsInEditMode(c)) Invoke(c, message);
+            Graphics.draws.Clear();
+            GUI.calls.Clear();
+            Gizmos.calls.Clear();
+        }
+
+        static Behaviour[] Live() => Object.FindObjectsByType<Behaviour>(FindObjectsSortMode.None);
+
+        /// <summary>
+        /// Sends the message, and tells whether it went: outside play mode only scripts marked to run
+        /// in edit mode get messages.
+        /// </summary>
+        internal static bool Send(Component c, string message)
+        {
+            Type type = c.GetType();
+            if (!Application.isPlaying && !type.IsDefined(typeof(ExecuteAlways), true) && !type.IsDefined(typeof(ExecuteInEditMode), true)) return false;
+            Invoke(c, message);
+            return true;
         }
 
         internal static void Invoke(Component c, string message)
@@ -98,10 +103,14 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
 
-        // A negative step starts the clock again.
+        internal static void Reset()
+        {
+            deltaTime = time = unscaledDeltaTime = unscaledTime = realtimeSinceStartup = 0f;
+            frameCount = 0;
+        }
+
         internal static void Advance(float dt)
         {
-            if (dt < 0f) { deltaTime = time = unscaledDeltaTime = unscaledTime = realtimeSinceStartup = 0f; frameCount = 0; return; }
             deltaTime = unscaledDeltaTime = dt;
             time += dt;
             unscaledTime += dt;
