@@ -59,13 +59,11 @@ public class AuthoringTests : StandInScene
         }
 
         animator.showAnimatorVisuals = false;
-        PlayFrames(1);
-        Assert.Empty(Graphics.Draws);
+        AssertNextFrameDrawsNothing();
 
         animator.showAnimatorVisuals = true;
         Application.isPlaying = false;
-        PlayFrames(1);
-        Assert.Empty(Graphics.Draws);
+        AssertNextFrameDrawsNothing();
     }
 
     [Fact]
@@ -185,21 +183,17 @@ public class AuthoringTests : StandInScene
         Material material = ExampleScene.NewMaterial("Grass");
         detail.drawMesh = mesh;
         detail.drawMaterial = material;
-        PlayFrames(1);
-        Assert.Empty(Graphics.Draws);
+        AssertNextFrameDrawsNothing();
 
         detail.matrices.Add(Matrix4x4.identity);
         detail.drawDetails = false;
-        PlayFrames(1);
-        Assert.Empty(Graphics.Draws);
+        AssertNextFrameDrawsNothing();
         detail.drawDetails = true;
         detail.drawMesh = null;
-        PlayFrames(1);
-        Assert.Empty(Graphics.Draws);
+        AssertNextFrameDrawsNothing();
         detail.drawMesh = mesh;
         detail.drawMaterial = null;
-        PlayFrames(1);
-        Assert.Empty(Graphics.Draws);
+        AssertNextFrameDrawsNothing();
         AssertNoScriptException();
     }
 }

@@ -37,5 +37,11 @@ public abstract class StandInScene : IDisposable
         for (int i = 0; i < count; i++) Host.PlayFrame(deltaTime);
     }
 
+    protected static void AssertNextFrameDrawsNothing()
+    {
+        PlayFrames(1);
+        Assert.Empty(Graphics.Draws);
+    }
+
     protected static DrawCall[] DrawsOf(Material material) => Graphics.Draws.Where(d => d.material == material).ToArray();
 }

@@ -9,6 +9,13 @@ public class ZoneTests : StandInScene
 {
     private const string Key = "Zones/Test";
     private readonly Material skin = ExampleScene.NewMaterial("Skin");
+    private readonly DataSkinnedMesh twoBone;
+
+    public ZoneTests()
+    {
+        twoBone = ExampleScene.TwoBoneMesh(skin);
+        Addressables.Catalog[ExampleScene.SkinnedKey] = twoBone;
+    }
 
     private RendererZone AddZone(DataZone zone)
     {
@@ -26,7 +33,6 @@ public class ZoneTests : StandInScene
 
     private DataDynAnimator Animator(int clip, float speed, bool looped, float x = 0f)
     {
-        Addressables.Catalog[ExampleScene.SkinnedKey] = ExampleScene.TwoBoneMesh(skin);
         return new DataDynAnimator
         {
             resDataSkinnedMesh = ExampleScene.SkinnedKey, startClipIndex = clip, startSpeed = speed, startLooped = looped,
@@ -123,10 +129,7 @@ public class ZoneTests : StandInScene
     {
         ExampleScene.AddZone("Zones/Missing");
         for (int frame = 0; frame < 3; frame++)
-        {
-            PlayFrames(1);
-            Assert.Empty(Graphics.Draws);
-        }
+            AssertNextFrameDrawsNothing();
         Assert.Contains("[RendererZone] Failed to load Zone Data: Zones/Missing", Log);
     }
 
@@ -135,7 +138,7 @@ public class ZoneTests : StandInScene
     {
         DataDynAnimator animator = Animator(clip: 1, speed: 1f, looped: true, x: 5f);
         Material second = ExampleScene.NewMaterial("Second");
-        ((DataSkinnedMesh)Addressables.Catalog[ExampleScene.SkinnedKey]).materials = new[] { skin, second };
+        twoBone.materials = new[] { skin, second };
         AddZone(Zone(new[] { animator }));
 
         PlayFrames(1, 0.25f);
@@ -169,7 +172,6 @@ public class ZoneTests : StandInScene
     [Fact]
     public void LoopingTrainMovesByArcLengthFromItsStartAndQueuesItsSkinnedCar()
     {
-        Addressables.Catalog[ExampleScene.SkinnedKey] = ExampleScene.TwoBoneMesh(skin);
         DataDynTrainVisual[] visuals = Train(true, 0f).trainVisualElements
             .Append(new DataDynTrainVisual { visualType = DataDynTrainVisualType.SkinnedMesh, resSkinnedMesh = ExampleScene.SkinnedKey, skinnedMeshAnimationSpeed = 0.25f })
             .ToArray();
@@ -213,8 +215,7 @@ public class ZoneTests : StandInScene
         Assert.Single(CarMatrices());
 
         zone.enabled = false;
-        PlayFrames(1);
-        Assert.Empty(Graphics.Draws);
+        AssertNextFrameDrawsNothing();
         zone.enabled = true;
         PlayFrames(1);
         Assert.Single(CarMatrices());
