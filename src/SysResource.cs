@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
@@ -11,11 +12,11 @@ public static class SysResource {
     private static readonly Dictionary<string, object> _pool = new Dictionary<string, object>(System.StringComparer.OrdinalIgnoreCase);
     
     public static void CacheResources(IList<string> keys, System.Action callback) {
-        // Empty and repeated keys are dropped, so the completion count matches the number of
-        // distinct loads.
+        // Empty and repeated keys (in any letter case, as the pool compares them) are dropped, so
+        // the completion count matches the number of distinct loads.
         IList<string> uniqueKeys = new List<string>();
         foreach (var key in keys) {
-            if (!string.IsNullOrEmpty(key) && !uniqueKeys.Contains(key)) {
+            if (!string.IsNullOrEmpty(key) && !uniqueKeys.Contains(key, System.StringComparer.OrdinalIgnoreCase)) {
                 uniqueKeys.Add(key);
             }
         }
@@ -46,7 +47,7 @@ public static class SysResource {
 
             Addressables.LoadAssetAsync<UnityEngine.Object>(key).Completed += (handle) => {
                 if (handle.Status == AsyncOperationStatus.Succeeded) {
-                    _pool[key] = handle.Result;
+                    AddToPool(key, handle.Result);
                 } else {
                     Debug.LogError($"[SysResource] CacheResources: Failed to load '{key}': {handle.OperationException}");
                 }
@@ -89,7 +90,7 @@ public static class SysResource {
             Addressables.LoadAssetAsync<T>(key).Completed += (handle) => {
                 if (handle.Status == AsyncOperationStatus.Succeeded) {
                     T asset = handle.Result;
-                    _pool[key] = asset;
+                    AddToPool(key, asset);
                     results[index] = asset;
                 } else {
                     Debug.LogError($"[SysResource] Failed to load '{key}': {handle.OperationException}");
@@ -114,7 +115,7 @@ public static class SysResource {
 
         Addressables.LoadAssetAsync<UnityEngine.Object>(key).Completed += (handle) => {
             if (handle.Status == AsyncOperationStatus.Succeeded) {
-                _pool[key] = handle.Result;
+                AddToPool(key, handle.Result);
             } else {
                 Debug.LogError($"[SysResource] CacheResource: Failed to load '{key}': {handle.OperationException}");
             }
@@ -130,13 +131,25 @@ public static class SysResource {
 
         Addressables.LoadAssetAsync<T>(key).Completed += (handle) => {
             if (handle.Status == AsyncOperationStatus.Succeeded) {
-                _pool[key] = handle.Result;
+                AddToPool(key, handle.Result);
                 callback(handle.Result);
             } else {
                 Debug.LogError($"[SysResource] Failed to load {key}: {handle.OperationException}");
                 callback(null);
             }
         };
+    }
+
+    /// <summary>
+    /// Pools a finished load; when a load of the same key finished first, its entry stays and this
+    /// load is given back, so each pooled key holds one load that ReleaseResource frees.
+    /// </summary>
+    private static void AddToPool(string key, UnityEngine.Object asset) {
+        if (_pool.ContainsKey(key)) {
+            Addressables.Release(asset);
+        } else {
+            _pool[key] = asset;
+        }
     }
 
     /// <summary>

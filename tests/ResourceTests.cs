@@ -19,7 +19,8 @@ public class ResourceTests : StandInScene
     public void BatchLoadSkipsBlankAndRepeatedKeysAndCallsBackOnceWhenAllEnded()
     {
         int calls = 0;
-        SysResource.CacheResources(new[] { "Stone", "Stone", "", "Quad", "Missing" }, () => calls++);
+        Addressables.Catalog["STONE"] = stone;
+        SysResource.CacheResources(new[] { "Stone", "Stone", "", "STONE", "Quad", "Missing" }, () => calls++);
         Assert.Equal(0, calls);
 
         PlayFrames(2);
@@ -42,9 +43,10 @@ public class ResourceTests : StandInScene
         PlayFrames(1);
 
         List<Material> results = null;
-        SysResource.CacheResources<Material>(new[] { "Grass", "Quad", "Missing", "Stone" }, r => results = r);
+        SysResource.CacheResources<Material>(new[] { "Grass", "Quad", "Missing", "Stone", "Grass" }, r => results = r);
         PlayFrames(1);
-        Assert.Equal(new[] { grass, null, null, stone }, results);
+        Assert.Equal(new[] { grass, null, null, stone, grass }, results);
+        Assert.Equal(1, Addressables.LoadCount(grass));
         Assert.Contains("[SysResource] Failed to load 'Missing': ", Log);
 
         SysResource.CacheResources<Material>(new string[0], r => results = r);
@@ -56,16 +58,20 @@ public class ResourceTests : StandInScene
     {
         List<object> got = new List<object>();
         SysResource.CacheResource<Material>("Stone", m => got.Add(m));
+        SysResource.CacheResource<Material>("Stone", m => got.Add(m));
         SysResource.CacheResource<Material>("Missing", m => got.Add(m));
         SysResource.CacheResource("Gone", () => got.Add("Gone"));
+        SysResource.CacheResource("Grass", () => got.Add("Grass"));
+        SysResource.CacheResource("Grass", () => got.Add("Grass"));
         PlayFrames(1);
-        Assert.Equal(new object[] { stone, null, "Gone" }, got);
+        Assert.Equal(new object[] { stone, stone, null, "Gone", "Grass", "Grass" }, got);
+        Assert.Equal(1, Addressables.LoadCount(grass));
         Assert.Contains("[SysResource] Failed to load Missing: ", Log);
         Assert.Contains("[SysResource] CacheResource: Failed to load 'Gone': ", Log);
 
         SysResource.CacheResource("STONE", () => got.Add("cached"));
         SysResource.CacheResource<Material>("Stone", m => got.Add(m));
-        Assert.Equal(new object[] { stone, null, "Gone", "cached", stone }, got);
+        Assert.Equal(new object[] { stone, stone, null, "Gone", "Grass", "Grass", "cached", stone }, got);
         Assert.Equal(1, Addressables.LoadCount(stone));
     }
 
