@@ -596,6 +596,8 @@ public class SkinnedAnimatorGroup
         public Matrix4x4[]   boneMatrices;
         public Vector3[]     originalVerts;
         public Vector3[]     skinnedVerts;
+        public Vector3[]     originalNormals;
+        public Vector3[]     skinnedNormals;
         public Mesh          runtimeMesh;
         public float currentTime;
         public int   cachedClipIndex;
@@ -617,6 +619,8 @@ public class SkinnedAnimatorGroup
         // frames.
         state.originalVerts = asset.mesh.vertices;
         state.skinnedVerts  = new Vector3[state.originalVerts.Length];
+        state.originalNormals = asset.mesh.normals;
+        state.skinnedNormals  = new Vector3[state.originalNormals.Length];
 
         state.runtimeMesh = new Mesh();
         state.runtimeMesh.MarkDynamic();
@@ -624,7 +628,10 @@ public class SkinnedAnimatorGroup
         state.runtimeMesh.vertices = state.originalVerts;
         state.runtimeMesh.normals  = asset.mesh.normals;
         state.runtimeMesh.uv       = asset.mesh.uv;
-        state.runtimeMesh.triangles = asset.mesh.triangles;
+        // Each submesh keeps its own triangles, so that material i draws submesh i.
+        state.runtimeMesh.subMeshCount = asset.mesh.subMeshCount;
+        for (int s = 0; s < asset.mesh.subMeshCount; s++)
+            state.runtimeMesh.SetTriangles(asset.mesh.GetTriangles(s), s);
 
         state.currentTime     = inst.startTime;
         // startClipIndex is one-based; 0 or below selects clip 0.
@@ -713,7 +720,21 @@ public class SkinnedAnimatorGroup
                     state.boneMatrices[bw.boneIndex3].MultiplyPoint3x4(v) * bw.weight3;
             }
 
+            // Normals turn with the same blend, without translation, so shading follows the pose.
+            for (int i = 0; i < state.skinnedNormals.Length; i++)
+            {
+                BoneWeight bw = asset.boneWeights[i];
+                Vector3 n    = state.originalNormals[i];
+
+                state.skinnedNormals[i] = (
+                    state.boneMatrices[bw.boneIndex0].MultiplyVector(n) * bw.weight0 +
+                    state.boneMatrices[bw.boneIndex1].MultiplyVector(n) * bw.weight1 +
+                    state.boneMatrices[bw.boneIndex2].MultiplyVector(n) * bw.weight2 +
+                    state.boneMatrices[bw.boneIndex3].MultiplyVector(n) * bw.weight3).normalized;
+            }
+
             state.runtimeMesh.vertices = state.skinnedVerts;
+            state.runtimeMesh.normals  = state.skinnedNormals;
             // Bounds must follow the skinned vertices or culling uses the rest pose.
             state.runtimeMesh.RecalculateBounds();
         }
@@ -725,8 +746,9 @@ public class SkinnedAnimatorGroup
         {
             // Only valid after UpdateAnimation has run this frame, which creates the state.
             InstanceState state = states[inst];
-            foreach (var mat in asset.materials)
-                Graphics.DrawMesh(state.runtimeMesh, inst.locationMatrix, mat, 0);
+            // Material i draws submesh i; materials past the last submesh draw that one again.
+            for (int m = 0; m < asset.materials.Length; m++)
+                Graphics.DrawMesh(state.runtimeMesh, inst.locationMatrix, asset.materials[m], 0, null, Mathf.Min(m, state.runtimeMesh.subMeshCount - 1));
         }
     }
 

@@ -35,6 +35,8 @@ public class WNDynAnimator : MonoBehaviour
     private Mesh runtimeMesh;
     private Vector3[] originalVerts;
     private Vector3[] skinnedVerts;
+    private Vector3[] originalNormals;
+    private Vector3[] skinnedNormals;
     private DataSkinnedMesh skinnedMeshAsset;
 
     private void OnEnable()
@@ -102,12 +104,14 @@ public class WNDynAnimator : MonoBehaviour
 
         originalVerts = skinnedMeshAsset.mesh.vertices;
         skinnedVerts = new Vector3[originalVerts.Length];
+        originalNormals = skinnedMeshAsset.mesh.normals;
+        skinnedNormals = new Vector3[originalNormals.Length];
 
         // Mesh
         if (runtimeMesh == null)
         {
             // Built once and kept across re-initialisation; the index buffer is fixed and only
-            // vertex positions change per frame.
+            // vertex positions and normals change per frame.
             runtimeMesh = new Mesh();
             runtimeMesh.MarkDynamic(); // crucial optimization for frequent updates
             // Vertices must be assigned before triangles, or Unity rejects indices that point past
@@ -115,7 +119,12 @@ public class WNDynAnimator : MonoBehaviour
             runtimeMesh.vertices = originalVerts;
             runtimeMesh.normals = skinnedMeshAsset.mesh.normals;
             runtimeMesh.uv = skinnedMeshAsset.mesh.uv;
-            runtimeMesh.triangles = skinnedMeshAsset.mesh.triangles;
+            // Each submesh keeps its own triangles, so that material i draws submesh i.
+            runtimeMesh.subMeshCount = skinnedMeshAsset.mesh.subMeshCount;
+            for (int s = 0; s < skinnedMeshAsset.mesh.subMeshCount; s++)
+            {
+                runtimeMesh.SetTriangles(skinnedMeshAsset.mesh.GetTriangles(s), s);
+            }
         }
     }
 
@@ -155,6 +164,7 @@ public class WNDynAnimator : MonoBehaviour
 
         // Apply vertices to mesh
         runtimeMesh.vertices = skinnedVerts;
+        runtimeMesh.normals = skinnedNormals;
         // Without recomputed bounds the mesh would be culled using the unskinned extent.
         runtimeMesh.RecalculateBounds();
     }
@@ -263,6 +273,18 @@ public class WNDynAnimator : MonoBehaviour
                 + boneMatrices[bw.boneIndex2].MultiplyPoint3x4(v) * bw.weight2
                 + boneMatrices[bw.boneIndex3].MultiplyPoint3x4(v) * bw.weight3;
         }
+
+        // Normals turn with the same blend, without translation, so shading follows the pose.
+        for (int i = 0; i < skinnedNormals.Length; i++)
+        {
+            BoneWeight bw = skinnedMeshAsset.boneWeights[i];
+            Vector3 n = originalNormals[i];
+            skinnedNormals[i] = (
+                boneMatrices[bw.boneIndex0].MultiplyVector(n) * bw.weight0
+                + boneMatrices[bw.boneIndex1].MultiplyVector(n) * bw.weight1
+                + boneMatrices[bw.boneIndex2].MultiplyVector(n) * bw.weight2
+                + boneMatrices[bw.boneIndex3].MultiplyVector(n) * bw.weight3).normalized;
+        }
     }
 
     void OnRenderObject()
@@ -289,11 +311,10 @@ public class WNDynAnimator : MonoBehaviour
 
         Matrix4x4 matrix = transform.localToWorldMatrix;
 
-        // The whole mesh is drawn once per material with submesh 0, so every material covers all
-        // triangles.
-        foreach (var material in skinnedMeshAsset.materials)
+        // Material i draws submesh i; materials past the last submesh draw that one again.
+        for (int i = 0; i < skinnedMeshAsset.materials.Length; i++)
         {
-            Graphics.DrawMesh(runtimeMesh, matrix, material, gameObject.layer);
+            Graphics.DrawMesh(runtimeMesh, matrix, skinnedMeshAsset.materials[i], gameObject.layer, null, Mathf.Min(i, runtimeMesh.subMeshCount - 1));
         }
     }
 

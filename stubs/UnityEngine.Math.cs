@@ -220,6 +220,12 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
+        /// <summary>The 3x3 part only, for directions.</summary>
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            m00 * v.x + m01 * v.y + m02 * v.z,
+            m10 * v.x + m11 * v.y + m12 * v.z,
+            m20 * v.x + m21 * v.y + m22 * v.z);
+
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
     }
 

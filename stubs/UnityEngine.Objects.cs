@@ -165,28 +165,47 @@ namespace UnityEngine
     {
         Vector3[] verts = new Vector3[0], norms = new Vector3[0];
         Vector2[] uvs = new Vector2[0];
-        int[] tris = new int[0];
+        List<int[]> subMeshes = new List<int[]> { new int[0] };
 
         // Getters and setters copy, as Unity's do.
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
 
+        /// <summary>All submeshes' triangles; setting them makes one submesh.</summary>
         public int[] triangles
         {
-            get => (int[])tris.Clone();
+            get => subMeshes.SelectMany(t => t).ToArray();
             set
             {
-                if (value.Any(i => i < 0 || i >= verts.Length))
-                {
-                    Debug.LogError("Mesh.triangles: some indices are out of the vertex range.");
-                    return;
-                }
-                tris = (int[])value.Clone();
+                subMeshCount = 1;
+                SetTriangles(value, 0);
             }
         }
 
-        public int subMeshCount => 1;
+        /// <summary>Added submeshes start empty.</summary>
+        public int subMeshCount
+        {
+            get => subMeshes.Count;
+            set
+            {
+                while (subMeshes.Count < value) subMeshes.Add(new int[0]);
+                subMeshes.RemoveRange(value, subMeshes.Count - value);
+            }
+        }
+
+        public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
+
+        public void SetTriangles(int[] triangles, int submesh)
+        {
+            if (triangles.Any(i => i < 0 || i >= verts.Length))
+            {
+                Debug.LogError("Mesh.SetTriangles: some indices are out of the vertex range.");
+                return;
+            }
+            subMeshes[submesh] = (int[])triangles.Clone();
+        }
+
         public void MarkDynamic() { }
         public void RecalculateBounds() { }
     }

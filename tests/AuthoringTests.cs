@@ -39,12 +39,14 @@ public class AuthoringTests : StandInScene
     public void AnimatorLoadsItsMeshAndDrawsItPosedAtItsTransform()
     {
         WNDynAnimator animator = AddAnimator(ExampleScene.SkinnedKey);
+        ZoneTests.SplitWithNormals(((DataSkinnedMesh)Addressables.Catalog[ExampleScene.SkinnedKey]).mesh);
         PlayFrames(1);
 
         Assert.Equal(new[] { skin, metal }, Graphics.Draws.Select(d => d.material));
         Assert.All(Graphics.Draws, d => Assert.Equal(5, d.layer));
         Assert.Equal(animator.transform.localToWorldMatrix, Graphics.Draws[0].matrices[0]);
         ZoneTests.AssertNear(ZoneTests.Bent(45f), Graphics.Draws[0].mesh.vertices[3]);
+        ZoneTests.AssertSubmeshesAndNormals(45f);
     }
 
     [Fact]

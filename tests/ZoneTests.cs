@@ -47,6 +47,32 @@ public class ZoneTests : StandInScene
         return new Vector3(0.1f * MathF.Cos(a) - MathF.Sin(a), 1f + 0.1f * MathF.Sin(a) + MathF.Cos(a), 0f);
     }
 
+    /// <summary>Gives the two-bone mesh normals along x and puts each of its triangles in a submesh of its own.</summary>
+    internal static void SplitWithNormals(Mesh mesh)
+    {
+        mesh.normals = new[] { Vector3.right, Vector3.right, Vector3.right, Vector3.right };
+        mesh.subMeshCount = 2;
+        mesh.SetTriangles(new[] { 0, 2, 1 }, 0);
+        mesh.SetTriangles(new[] { 1, 2, 3 }, 1);
+    }
+
+    /// <summary>Where a normal along x goes with the child bone turned.</summary>
+    internal static Vector3 TurnedNormal(float degrees)
+    {
+        float a = degrees * MathF.PI / 180f;
+        return new Vector3(MathF.Cos(a), MathF.Sin(a), 0f);
+    }
+
+    /// <summary>Each material draws its own submesh, and the tip's normal turns with the bone.</summary>
+    internal static void AssertSubmeshesAndNormals(float degrees)
+    {
+        Assert.Equal(new[] { 0, 1 }, Graphics.Draws.Select(d => d.subMeshIndex));
+        Mesh drawn = Graphics.Draws[0].mesh;
+        Assert.Equal(new[] { 1, 2, 3 }, drawn.GetTriangles(1));
+        AssertNear(TurnedNormal(degrees), drawn.normals[3]);
+        AssertNear(Vector3.right, drawn.normals[0]);
+    }
+
     internal static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = 1e-3f)
     {
         Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, got {actual}");
@@ -139,6 +165,7 @@ public class ZoneTests : StandInScene
         DataDynAnimator animator = Animator(clip: 1, speed: 1f, looped: true, x: 5f);
         Material second = ExampleScene.NewMaterial("Second");
         twoBone.materials = new[] { skin, second };
+        SplitWithNormals(twoBone.mesh);
         AddZone(Zone(new[] { animator }));
 
         PlayFrames(1, 0.25f);
@@ -152,6 +179,7 @@ public class ZoneTests : StandInScene
         Vector3[] vertices = draw.mesh.vertices;
         AssertNear(new Vector3(0.1f, 0, 0), vertices[1]);
         AssertNear(Bent(22.5f), vertices[3]);
+        AssertSubmeshesAndNormals(22.5f);
     }
 
     [Fact]
