@@ -530,7 +530,7 @@ internal class RuntimeTrainState : IDisposable
 
     /// <summary>
     /// Blends a straight line and a Catmull-Rom curve between waypoints i and i+1; strength 0 gives
-    /// straight segments and 1 the full curve.
+    /// straight segments, 1 the full curve, and above 1 an overshoot of it.
     /// </summary>
     private Vector3 GetSplinePoint(int i, float t)
     {
@@ -572,7 +572,7 @@ internal class RuntimeTrainState : IDisposable
         );
 
         Vector3 linear = Vector3.Lerp(p1, p2, t);
-        return Vector3.Lerp(linear, catmull, strength);
+        return Vector3.LerpUnclamped(linear, catmull, strength);
     }
 }
 

@@ -287,7 +287,8 @@ public class WNDynAnimator : MonoBehaviour
         }
     }
 
-    void OnRenderObject()
+    // Queued once a frame, before the cameras render, and drawn by each of them.
+    void LateUpdate()
     {
         // Drawing happens only in play mode; in edit mode the mesh is still skinned but not shown.
         if (!Application.isPlaying)
@@ -315,6 +316,15 @@ public class WNDynAnimator : MonoBehaviour
         for (int i = 0; i < skinnedMeshAsset.materials.Length; i++)
         {
             Graphics.DrawMesh(runtimeMesh, matrix, skinnedMeshAsset.materials[i], gameObject.layer, null, Mathf.Min(i, runtimeMesh.subMeshCount - 1));
+        }
+    }
+
+    private void OnDestroy()
+    {
+        // The runtime mesh is this component's own, so it goes with it.
+        if (runtimeMesh != null)
+        {
+            DestroyImmediate(runtimeMesh);
         }
     }
 

@@ -262,6 +262,6 @@ public class WNDynTrain : MonoBehaviour
 
         // Linear for straight/blocky paths, Catmull-Rom for interpolated curvature
         Vector3 linearMidPos = Vector3.Lerp(p0Pos, p1Pos, t);
-        return Vector3.Lerp(linearMidPos, crPoint, localHandleScale);
+        return Vector3.LerpUnclamped(linearMidPos, crPoint, localHandleScale);
     }
 }

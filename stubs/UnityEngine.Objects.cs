@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (not Unity's code): objects, components and the assets that src/
 // uses. Messages go by name, as Unity sends them: Awake and OnEnable on activation, OnDisable on
-// deactivation or destruction; Host plays the per-frame ones.
+// deactivation or destruction, then OnDestroy if it had awoken; Host plays the per-frame ones.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,6 +42,7 @@ namespace UnityEngine
             else if (obj is Component c)
             {
                 if (c is Behaviour b && b.isActiveAndEnabled) Host.Send(b, "OnDisable");
+                if (c is Behaviour a && a.awoken) Host.Send(a, "OnDestroy");
                 c.gameObject.components.Remove(c);
             }
             obj.destroyed = true;

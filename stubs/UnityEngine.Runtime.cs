@@ -19,8 +19,9 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>
-        /// Advances Time, clears the last frame's draws, completes pending loads, then runs Start
-        /// and Update on every enabled behaviour of active objects, then OnRenderObject, then OnGUI.
+        /// Advances Time, clears the last frame's draws, completes pending loads, then runs Start,
+        /// Update and LateUpdate on every enabled behaviour of active objects, then OnRenderObject,
+        /// then OnGUI.
         /// </summary>
         public static void PlayFrame(float deltaTime)
         {
@@ -33,7 +34,7 @@ namespace UnityEngine
                 b.started = true;
                 Send(b, "Start");
             }
-            foreach (string message in new[] { "Update", "OnRenderObject", "OnGUI" })
+            foreach (string message in new[] { "Update", "LateUpdate", "OnRenderObject", "OnGUI" })
                 foreach (Behaviour b in Live())
                     if (b.isActiveAndEnabled && b.started) Send(b, message);
             Input.EndFrame();
