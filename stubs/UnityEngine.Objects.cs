@@ -41,8 +41,11 @@ namespace UnityEngine
             }
             else if (obj is Component c)
             {
-                if (c is Behaviour b && b.isActiveAndEnabled) Host.Send(b, "OnDisable");
-                if (c is Behaviour a && a.awoken) Host.Send(a, "OnDestroy");
+                if (c is Behaviour b)
+                {
+                    if (b.isActiveAndEnabled) Host.Send(b, "OnDisable");
+                    if (b.awoken) Host.Send(b, "OnDestroy");
+                }
                 c.gameObject.components.Remove(c);
             }
             obj.destroyed = true;
