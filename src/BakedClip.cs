@@ -37,9 +37,3 @@ public struct BakedClip
     public float sampleRate;
     public BonePropertySamples[] properties;
 }
-
-[System.Serializable]
-public enum DataDynTrainVisualType {
-    Mesh,
-    SkinnedMesh
-}
