@@ -190,8 +190,7 @@ public class WNDynTrain : MonoBehaviour
         // by RebuildLengthTable (pre-guarded against waypoint count), and degenerate paths
         // go through the legacy fallback in GetPointAtLoopTime before calling this.
         int lo = 0;
-        int cnt = cumulativeLengths.Count;
-        int hi = cnt - 1;
+        int hi = cumulativeLengths.Count - 1;
         // Binary search for the last entry <= targetDist. The table never decreases, and equal
         // neighbours are handled by the zero-width check in the caller.
         while (lo < hi - 1)
