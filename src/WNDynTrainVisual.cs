@@ -34,7 +34,8 @@ public class WNDynTrainVisual
     public string resSkinnedMesh;
 
     /// <summary>
-    /// Presumably follows the animator's clip numbering, where 0 is bind pose.
+    /// Zero-based index into the skinned mesh's baked clips; the zone renderer adds 1 to get the
+    /// animator's clip numbering, where 0 is bind pose.
     /// </summary>
     public int skinnedMeshAnimationIndex = 0;
 

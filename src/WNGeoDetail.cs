@@ -10,7 +10,7 @@ public class WNGeoDetail : MonoBehaviour
 {
     public bool drawDetails = true;
 
-    public List<Matrix4x4> matrices = new List<Matrix4x4>(); // We will draw these with DrawMeshInstanced
+    public List<Matrix4x4> matrices = new List<Matrix4x4>(); // Drawn with DrawMeshInstanced
 
     public bool isEditing = false; // When true, allow drawing/erasing of matrices
 
