@@ -626,7 +626,7 @@ public class SkinnedAnimatorGroup
         state.runtimeMesh.MarkDynamic();
         state.runtimeMesh.hideFlags = HideFlags.DontSave;
         state.runtimeMesh.vertices = state.originalVerts;
-        state.runtimeMesh.normals  = asset.mesh.normals;
+        state.runtimeMesh.normals  = state.originalNormals;
         state.runtimeMesh.uv       = asset.mesh.uv;
         // Each submesh keeps its own triangles, so that material i draws submesh i.
         state.runtimeMesh.subMeshCount = asset.mesh.subMeshCount;

@@ -117,7 +117,7 @@ public class WNDynAnimator : MonoBehaviour
             // Vertices must be assigned before triangles, or Unity rejects indices that point past
             // the vertex count.
             runtimeMesh.vertices = originalVerts;
-            runtimeMesh.normals = skinnedMeshAsset.mesh.normals;
+            runtimeMesh.normals = originalNormals;
             runtimeMesh.uv = skinnedMeshAsset.mesh.uv;
             // Each submesh keeps its own triangles, so that material i draws submesh i.
             runtimeMesh.subMeshCount = skinnedMeshAsset.mesh.subMeshCount;
